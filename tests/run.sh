@@ -16,9 +16,9 @@ phase() { grep -q "\"phase\":\"$1\"" "$t/plan.json.status.json"; }
 error() { grep -q "^$1" "$t/plan.json.error.txt"; }
 # launched APP: APP was started with the plan's path and nonce
 launched() {
-  for _ in $(seq 50); do grep -q NONCE "${1%/*}/launched.log" 2>/dev/null && break; sleep 0.1; done
-  grep -qx "$1" "${1%/*}/launched.log" && grep -qx "[A-Z]*_UPDATE_PLAN=$t/plan.json" "${1%/*}/launched.log" &&
-    grep -qx "[A-Z]*_UPDATE_NONCE=$nonce" "${1%/*}/launched.log"
+  local log=${1%/*}/launched.log
+  for _ in $(seq 50); do grep -q NONCE "$log" 2>/dev/null && break; sleep 0.1; done
+  grep -qx "$1" "$log" && grep -qx "[A-Z]*_UPDATE_PLAN=$t/plan.json" "$log" && grep -qx "[A-Z]*_UPDATE_NONCE=$nonce" "$log"
 }
 download() { mkdir "$t/dl" && cp stubs/app "$t/dl/app" && echo "# new" >> "$t/dl/app" && plan portable "$t/dl/app" "$t/app" "$1"; }
 
